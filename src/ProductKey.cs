@@ -395,7 +395,7 @@ namespace LicenseLibrary
 
 			public override string ToString()
 			{
-				return bitArray.ToString().Replace('_', ' ');
+				return bitArray.ToString();
 			}
 
 			#endregion
