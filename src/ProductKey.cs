@@ -27,6 +27,10 @@ namespace LicenseLibrary
             {
                 return keyDataObject;
             }
+            set
+            {
+                keyDataObject = value;
+            }
         }
         
 		/// <summary>
@@ -37,6 +41,10 @@ namespace LicenseLibrary
             get
             {
                 return keyDataText;
+            }
+            set
+            {
+                keyDataText = value;
             }
         }
 
@@ -49,6 +57,10 @@ namespace LicenseLibrary
 			{
 				return licensePeriod;
 			}
+			set
+			{
+				licensePeriod = value;
+			}
 		}
 
 		/// <summary>
@@ -60,6 +72,10 @@ namespace LicenseLibrary
 			{
 				return userName;
 			}
+			set
+			{
+				userName = value;
+			}
 		}
 
 		/// <summary>
@@ -70,6 +86,10 @@ namespace LicenseLibrary
 			get
 			{
 				return productIdentifier;
+			}
+			set
+			{
+				productIdentifier = value;
 			}
 		}
 
@@ -100,6 +120,7 @@ namespace LicenseLibrary
 			userName = strs[1];
 			licensePeriod = GetTwoByteInteger(strs[2]);
 			keyDataObject = GetTwoByteInteger(strs[3]);
+			keyDataText = keyDataObject.ToString();
         }
         
 		/// <summary>
