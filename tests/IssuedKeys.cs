@@ -1,0 +1,27 @@
+using System;
+using System.Text;
+using LicenseLibrary;
+
+namespace LicenseLibrary.Tests
+{
+	/// <summary>
+	/// Issues product keys as a vendor does, with a key pair generated in this run.
+	/// </summary>
+	public static class IssuedKeys
+	{
+		public static readonly RsaCryptography Rsa = new RsaCryptography(512);
+
+		public static string IssueKeyText(string product, string user, int period, int keyData)
+		{
+			string text = ProductKey.GetKeyText(product, user, period, keyData);
+			string packed = new ProductKey.PackedString(text).ToString();
+			return Convert.ToBase64String(Rsa.SignData(Encoding.UTF8.GetBytes(packed)));
+		}
+
+		public static ProductKey Validate(string keyText)
+		{
+			string[] publicKey = Rsa.PublicKey.Split(new string[] { ", " }, StringSplitOptions.None);
+			return new ProductKey(keyText, publicKey[0], publicKey[1]);
+		}
+	}
+}
