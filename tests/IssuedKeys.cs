@@ -9,8 +9,14 @@ namespace LicenseLibrary.Tests
 	/// </summary>
 	public static class IssuedKeys
 	{
+		/// <summary>
+		/// The vendor's key pair, generated once per run.
+		/// </summary>
 		public static readonly RsaCryptography Rsa = new RsaCryptography(512);
 
+		/// <summary>
+		/// Returns the key text handed to the user: the packed key text, signed and in Base64.
+		/// </summary>
 		public static string IssueKeyText(string product, string user, int period, int keyData)
 		{
 			string text = ProductKey.GetKeyText(product, user, period, keyData);
@@ -18,6 +24,9 @@ namespace LicenseLibrary.Tests
 			return Convert.ToBase64String(Rsa.SignData(Encoding.UTF8.GetBytes(packed)));
 		}
 
+		/// <summary>
+		/// Validates a key text with the public key, as the program does.
+		/// </summary>
 		public static ProductKey Validate(string keyText)
 		{
 			string[] publicKey = Rsa.PublicKey.Split(new string[] { ", " }, StringSplitOptions.None);

@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 using System.Text;
 using LicenseLibrary;
@@ -13,7 +14,7 @@ namespace LicenseLibrary.Tests
 		public void GeneratedKeysRebuildAWorkingKeyPair()
 		{
 			RsaCryptography generated = IssuedKeys.Rsa;
-			string[] publicKey = generated.PublicKey.Split(new string[] { ", " }, System.StringSplitOptions.None);
+			string[] publicKey = generated.PublicKey.Split(new string[] { ", " }, StringSplitOptions.None);
 			RsaCryptography rebuilt = new RsaCryptography(publicKey[0], publicKey[1], generated.PrivateKey);
 
 			Assert.Equal(512, generated.KeySize);
