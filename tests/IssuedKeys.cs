@@ -1,6 +1,5 @@
 using System;
 using System.Text;
-using LicenseLibrary;
 
 namespace LicenseLibrary.Tests
 {

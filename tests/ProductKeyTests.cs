@@ -1,5 +1,4 @@
 using System;
-using LicenseLibrary;
 using Xunit;
 
 namespace LicenseLibrary.Tests
