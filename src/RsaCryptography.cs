@@ -87,7 +87,7 @@ namespace LicenseLibrary
 
 			int pLen = (KeySize + 1) / 2;
 			int qLen= KeySize - pLen;
-			e = (BigInteger)17u;
+			e = 17u;
 			Random random = new CryptoRandom();
 
 			BigInteger p, q, lcm;
@@ -95,14 +95,14 @@ namespace LicenseLibrary
 			do
 			{
 				p = BigInteger.genPseudoPrime(pLen, 5, random);
-			} while(p%(BigInteger)17u == (BigInteger)1);
+			} while(p%e == 1);
 
 			do
 			{
 				do
 				{
 					q = BigInteger.genPseudoPrime(qLen, 5, random);
-				} while(q%(BigInteger)17u == (BigInteger)1 || p == q);
+				} while(q%e == 1 || p == q);
 
 				n = p*q;
 
@@ -115,8 +115,8 @@ namespace LicenseLibrary
 					p = q;
 			} while(true);
 
-			BigInteger pminus1 = p-(BigInteger)1;
-			BigInteger qminus1 = q-(BigInteger)1;
+			BigInteger pminus1 = p-1;
+			BigInteger qminus1 = q-1;
 			lcm = pminus1*qminus1;
 
 			d = e.modInverse(lcm);
