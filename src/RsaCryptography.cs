@@ -90,7 +90,7 @@ namespace LicenseLibrary
 			e = 17u;
 			Random random = new CryptoRandom();
 
-			BigInteger p, q, lcm;
+			BigInteger p, q, phi;
 
 			do
 			{
@@ -117,9 +117,9 @@ namespace LicenseLibrary
 
 			BigInteger pminus1 = p-1;
 			BigInteger qminus1 = q-1;
-			lcm = pminus1*qminus1;
+			phi = pminus1*qminus1;
 
-			d = e.modInverse(lcm);
+			d = e.modInverse(phi);
     
 		}
 
