@@ -131,7 +131,7 @@ namespace LicenseLibrary
             if(s.Length == 2)
             {
                 int i1 = PackedString.PackChar((char)(s[0] - 1)); // Pack the first character
-                i1 = i1 << 6;   // Shift the bits across 6 so the second character can be added
+                i1 = i1 << PackedString.PACKED_CHAR_SIZE;   // Shift the bits across 6 so the second character can be added
                 i1 = i1 + PackedString.PackChar((char)(s[1] - 1));
                 return i1;
             }
