@@ -275,7 +275,7 @@ namespace LicenseLibrary
                 if (fileStream != null)
                     fileStream.Close();
                 if (sr != null)
-                    (sr).Close();
+                    sr.Close();
                     
                 // Let go off the store to clear it up from memory.
                 store.Close();
